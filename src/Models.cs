@@ -3,6 +3,8 @@
  * setup, machine-wide setup and package deployment, so callers can run each step without knowing
  * how it is carried out.
  */
+using System;
+
 namespace YYDesktopCaption.Setup
 {
     /// <summary>
@@ -67,5 +69,20 @@ namespace YYSystemStream.Deployment
         void Add(string path, string[] dependencies);
         void Deprovision();
         void Remove(string fullName);
+    }
+
+    /// <summary>
+    /// A package's full name is Name_Version_Architecture_ResourceId_PublisherId, and its family
+    /// is the name and the publisher ID. Location is the package file it was installed from.
+    /// </summary>
+    internal sealed class DeploymentPackage
+    {
+        public readonly string FullName;
+        public readonly Version Version;
+        public readonly string Location;
+
+        public DeploymentPackage(string fullName, Version version, string location) { FullName = fullName; Version = version; Location = location; }
+
+        public string FamilyName { get { string[] parts = FullName.Split('_'); return parts[0] + "_" + parts[parts.Length - 1]; } }
     }
 }

@@ -182,12 +182,13 @@ namespace YYDesktopCaption.Setup
         internal void ShowCompletion(string message)
         {
             ResetRemovalAction();
-            // Only an ordinal match with the plain completion text counts as success. A different
-            // message, for example one that includes a cleanup result, gets exit code 1603 and the
-            // warning-coloured pending heading.
+            // Only an ordinal match with the plain completion text, or in machine mode the machine
+            // completion text, counts as success. A different message, for example one that
+            // includes a cleanup result, gets exit code 1603 and the warning-coloured pending
+            // heading.
             bool success = string.Equals(message, SetupPresentation.Complete, StringComparison.Ordinal);
             ExitCode = success || (machineMode && message == SetupLocalization.Get("MachineComplete")) ? 0 : 1603;
-            SetVisualState(success ? SetupLocalization.Get("CompleteHeading") : SetupLocalization.Get("PendingHeading"), success ? SetupTheme.Success : SetupTheme.Warning, false);
+            SetVisualState(ExitCode == 0 ? SetupLocalization.Get("CompleteHeading") : SetupLocalization.Get("PendingHeading"), ExitCode == 0 ? SetupTheme.Success : SetupTheme.Warning, false);
             status.Text = message;
             note.Text = "";
             finished = true;
