@@ -46,7 +46,7 @@ namespace YYDesktopCaption.Setup.Tests
         {
             string[] keys = Table("en").Cast<System.Collections.DictionaryEntry>().Select(entry => (string)entry.Key).ToArray();
             foreach (string language in SetupLocalization.Languages)
-                Assert.Empty(keys.Where(key => Table(language).GetString(key) == null));
+                Assert.DoesNotContain(keys, key => Table(language).GetString(key) == null);
         }
 
         private static ResourceSet Table(string language) { return new ResourceSet(typeof(SetupWindow).Assembly.GetManifestResourceStream("VELVERO.Setup.Strings." + language + ".resources")); }

@@ -25,6 +25,7 @@ namespace YYDesktopCaption.Setup.Tests
         internal static readonly string Store = Path.Combine(Root, "store");
         internal static readonly string MsiProducts = Path.Combine(Root, "msi");
         internal static readonly string Desktop = Path.Combine(Root, "desktop");
+        private static readonly Process DownloadServer = Serve(8471);
 
         static TestMachine()
         {
@@ -34,8 +35,6 @@ namespace YYDesktopCaption.Setup.Tests
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "local"));
             Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", Desktop);
             Environment.SetEnvironmentVariable("PATH", Stubs + ":" + Environment.GetEnvironmentVariable("PATH"));
-            Process server = Serve(8471);
-            AppDomain.CurrentDomain.ProcessExit += delegate { server.Kill(); };
         }
 
         private static string FindStubs(string directory)
@@ -57,11 +56,13 @@ namespace YYDesktopCaption.Setup.Tests
         }
 
         /// <summary>
-        /// Starts the download server of stubs/feed on the port, once it answers.
+        /// Starts the download server of stubs/feed on the port, once it answers; it stops when
+        /// its input is closed, by the test or by the end of the test run.
         /// </summary>
         internal static Process Serve(int port)
         {
-            Process server = Process.Start(new ProcessStartInfo("python3", "-m http.server --bind 127.0.0.1 " + port + " --directory " + Stubs + "/feed") { UseShellExecute = false, RedirectStandardError = true });
+            string serve = "python3 -m http.server --bind 127.0.0.1 " + port + " --directory " + Stubs + "/feed 2>/dev/null & read line; kill $!";
+            Process server = Process.Start(new ProcessStartInfo("sh", "-c \"" + serve + "\"") { UseShellExecute = false, RedirectStandardInput = true });
             for (int tries = 0; ; tries++, Thread.Sleep(100))
                 try { using (new TcpClient("127.0.0.1", port)) return server; }
                 catch (SocketException) { if (tries > 50) throw; }

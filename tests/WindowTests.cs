@@ -96,7 +96,7 @@ namespace YYDesktopCaption.Setup.Tests
                 Assert.Equal(1603, driver.Window.ExitCode);
                 using (Process server = TestMachine.Serve(8472))
                     try { driver.Click("install", "CompleteHeading"); }
-                    finally { server.Kill(); }
+                    finally { server.StandardInput.Close(); }
             }
         }
 
