@@ -89,10 +89,13 @@ namespace YYDesktopCaption.Setup
         public static bool CompleteUser(SetupContract contract)
         {
             IPackageDeployment deployment = new PackageDeployment();
-            DeploymentPackage provisioned = PackageMaintenance.Find(deployment.Query(true), contract.Version);
-            if (PackageMaintenance.Find(deployment.Query(false), contract.Version) == null && provisioned != null) deployment.Add(provisioned.Location, new string[0]);
+            if (!PackageMaintenance.IsRegistered(deployment, contract.Version))
+            {
+                DeploymentPackage held = PackageMaintenance.Find(deployment.Query(true), contract.Version);
+                if (held != null) deployment.Add(held.Location, PackageMaintenance.NoDependencies);
+            }
             RegisterFeed();
-            return PackageMaintenance.Find(deployment.Query(false), contract.Version) != null;
+            return PackageMaintenance.IsRegistered(deployment, contract.Version);
         }
 
         /// <summary>

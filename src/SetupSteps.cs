@@ -51,7 +51,6 @@ namespace YYDesktopCaption.Setup
         /// </summary>
         private const string LegacyProductCode = "{5B3E8C7A-2D41-4F6B-9A0E-7C1D2B3A4F50}";
         private static readonly string[] ApplicationProcesses = { "YYDesktopCaption" };
-        private static readonly string[] NoDependencies = new string[0];
         private readonly SetupContract contract;
         private readonly Action<string> progress;
         private readonly IPackageDeployment deployment = new PackageDeployment();
@@ -127,7 +126,7 @@ namespace YYDesktopCaption.Setup
         public void RegisterUser()
         {
             Begin(SetupPhase.Install, "Package.Add", null);
-            deployment.Add(packagePath, NoDependencies);
+            deployment.Add(packagePath, PackageMaintenance.NoDependencies);
             Begin(SetupPhase.Updates, "Feed.Register", "RegisteringUpdates");
             WindowsOperations.RegisterFeed();
         }
@@ -135,7 +134,7 @@ namespace YYDesktopCaption.Setup
         public bool ConfirmApplicationReady()
         {
             Begin(SetupPhase.Launch, "Package.Query", "Finishing");
-            if (PackageMaintenance.Find(deployment.Query(false), contract.Version) != null) return true;
+            if (PackageMaintenance.IsRegistered(deployment, contract.Version)) return true;
             CleanupResult = CleanupOutcome.CouldNotConfirm;
             return false;
         }
@@ -212,6 +211,7 @@ namespace YYDesktopCaption.Setup
     internal static class PackageMaintenance
     {
         internal const string Family = "YYDesktop_zm60b6gj0grkw";
+        internal static readonly string[] NoDependencies = new string[0];
 
         /// <summary>
         /// Windows refuses a package older than the installed one with 0x80073D06.
@@ -223,9 +223,11 @@ namespace YYDesktopCaption.Setup
             return packages.FirstOrDefault(package => package.FamilyName == Family && package.Version == version);
         }
 
+        internal static bool IsRegistered(IPackageDeployment deployment, Version version) { return Find(deployment.Query(false), version) != null; }
+
         internal static void Provision(IPackageDeployment deployment, string path)
         {
-            deployment.Stage(path, new string[0]);
+            deployment.Stage(path, NoDependencies);
             deployment.Provision();
         }
 
