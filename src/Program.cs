@@ -305,7 +305,7 @@ namespace YYDesktopCaption.Setup
         {
             try
             {
-                string directory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "YYDesktopCaptionMigration");
+                string directory = SetupDiagnostics.Folder(false);
                 // Checks the path for reparse ancestors before the directory is created or
                 // written.
                 LegacyDataBackup.RejectReparseAncestors(directory);
