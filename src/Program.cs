@@ -221,7 +221,7 @@ namespace YYDesktopCaption.Setup
             bool nonInteractive = !Environment.UserInteractive || System.Diagnostics.Process.GetCurrentProcess().SessionId == 0;
             bool elevated = WindowsOperations.Elevated;
             bool quiet = SetupCommandLine.RequestsQuiet(args) || systemAccount || nonInteractive;
-            bool supportDiagnostics = args.Any(a => a == "--machine" || a == "--register-feed" || a == "--complete-user");
+            bool internalMode = args.Any(a => a == "--machine" || a == "--register-feed" || a == "--complete-user");
             // Fallback value used by the catch block if Parse throws before the parsed mode
             // replaces it.
             bool machineMode = elevated || systemAccount || nonInteractive;
@@ -278,9 +278,9 @@ namespace YYDesktopCaption.Setup
                 int code = error is ArgumentException ? 87 : 1603;
                 // Only the interactive, non-elevated internal user modes record the failure type
                 // and HResult in the status file.
-                if (supportDiagnostics && !args.Contains("--machine") && !elevated && !systemAccount && !nonInteractive) WriteRegistrationStatus("pending " + error.GetType().Name + " 0x" + error.HResult.ToString("X8"));
+                if (internalMode && !args.Contains("--machine") && !elevated && !systemAccount && !nonInteractive) WriteRegistrationStatus("pending " + error.GetType().Name + " 0x" + error.HResult.ToString("X8"));
                 // Internal modes skip the deployment record and the message box.
-                if (!supportDiagnostics)
+                if (!internalMode)
                 {
                     SetupDiagnostics.TryWriteDeployment(code, error, machineMode);
                     if (!quiet) MessageBox.Show(error is ArgumentException ? SetupLocalization.Get("InvalidArguments") : SetupPresentation.Error(error).Text, SetupPresentation.Title, MessageBoxButtons.OK, MessageBoxIcon.Error);
