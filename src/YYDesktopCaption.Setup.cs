@@ -275,7 +275,7 @@ namespace YYDesktopCaption.Setup
             try {
                 await Task.Run(delegate {
                     using (MachineSession session = new MachineSession())
-                        if (session.Command("REMOVE", "YYDesktop_zm60b6gj0grkw") != "REMOVED")
+                        if (session.Command("REMOVE", PackageMaintenance.Family) != "REMOVED")
                             throw new InvalidOperationException("Unexpected removal response");
                 });
                 ShowRemovalCompleted();
