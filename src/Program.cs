@@ -70,8 +70,7 @@ namespace YYDesktopCaption.Setup
         /// </summary>
         internal static string Get(string key)
         {
-            System.Globalization.CultureInfo culture = System.Globalization.CultureInfo.CurrentUICulture;
-            string language = Resolve(culture);
+            string language = Resolve(System.Globalization.CultureInfo.CurrentUICulture);
             // Fallback is per key: a string missing from the chosen language comes from English,
             // and only a key missing from both throws.
             string value = Resources[language].GetString(key) ?? Resources["en"].GetString(key);
